@@ -2,6 +2,7 @@ using GPS.Components.Cryptography.EDeklaracje;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 
@@ -53,7 +54,7 @@ namespace LegacyGpsXadesSigner
 
                 return 0;
             }
-            catch (System.Security.Cryptography.CryptographicException exception)
+            catch (CryptographicException exception)
             {
                 Console.Error.WriteLine("SIGNAPP_CERTIFICATE_PRIVATE_KEY_UNAVAILABLE");
                 Console.Error.WriteLine("Nie można użyć klucza prywatnego wybranego certyfikatu. Sprawdź, czy właściwa karta albo token jest włożony do czytnika, sterownik działa poprawnie i podano poprawny PIN.");
